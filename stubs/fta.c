@@ -58,14 +58,14 @@ static struct file **find(const char *name)
     return f;
 }
 
-static int adler32(const struct file *f)
+static unsigned adler32(const struct file *f)
 {
     unsigned a = 1, b = 0;
     for (int i = 0; i < f->len; i++) {
         a = (a + f->data[i]) % FTA_MOD_ADLER;
         b = (b + a) % FTA_MOD_ADLER;
     }
-    return (int)(b << 16 | a);
+    return b << 16 | a;
 }
 
 int fta_init(const char *vid, const char *pid)
@@ -145,10 +145,10 @@ int fta_getDir(unsigned char *data_out, int len)
     int pos = 0;
     pthread_mutex_lock(&lock);
     for (struct file *f = files; f; f = f->next) {
-        int n = snprintf(NULL, 0, "%d|%d|%s:", f->len, adler32(f), f->name);
+        int n = snprintf(NULL, 0, "%d|%d|%s:", f->len, (int)adler32(f), f->name);
         if (pos + n + 1 > len)
             break;
-        pos += sprintf((char *)data_out + pos, "%d|%d|%s:", f->len, adler32(f), f->name);
+        pos += sprintf((char *)data_out + pos, "%d|%d|%s:", f->len, (int)adler32(f), f->name);
     }
     if (len > 0)
         data_out[pos] = 0;
@@ -171,14 +171,15 @@ int fta_requestFile(int len, const char *fName)
     return ok;
 }
 
-/* Writes the requested file as FtaDevice.fta_getFile reads it: length|crc|name: then the bytes. */
+/* Writes the requested file as FtaDevice.fta_getFile reads it: length|crc|name: then the bytes, with
+   length and crc in 10 digits each. */
 int fta_getFile(unsigned char *data_out, int len)
 {
     pthread_mutex_lock(&lock);
     struct file *f = requested ? *find(requested) : NULL;
     int ok = f && FTA_FILE_BUF_FNAME_POS + (int)strlen(f->name) + 1 + f->len <= len;
     if (ok) {
-        int pos = sprintf((char *)data_out, "%010d|%010d|%s:", f->len, adler32(f), f->name);
+        int pos = sprintf((char *)data_out, "%010d|%010u|%s:", f->len, adler32(f), f->name);
         memcpy(data_out + pos, f->data, f->len);
     }
     pthread_mutex_unlock(&lock);

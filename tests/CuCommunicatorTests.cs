@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.IO;
 using System.Text;
+using System.Threading;
 using CommonClasses;
 using Xunit;
 
@@ -11,12 +12,13 @@ namespace Tests
     {
         private static readonly BlockingCollection<(int ev, int arg)> events = new BlockingCollection<(int ev, int arg)>();
         private static readonly CuCommunicator cu = CuCommunicator.getInstance((ev, arg) => events.Add((ev, arg)));
-        private static readonly byte[] content = Encoding.ASCII.GetBytes("Wikipedia");  // Adler-32 0x11E60398
+        private static readonly byte[] content = Encoding.ASCII.GetBytes("WikipediaWikipediaWikipedia");  // Adler-32 0x969F0AC6
         private static readonly string local = Path.GetTempFileName();  // the file sent to the CU
 
         public CuCommunicatorTests()
         {
             File.WriteAllBytes(local, content);
+            cu.startEventHandler();
             while (events.TryTake(out _)) { }
             cu.initCuCom("04d8", "000a");
             WaitFor(FtaDevice.FTA_USB_LINKED);
@@ -46,6 +48,7 @@ namespace Tests
         {
             Assert.True(cu.usbConnected);
             cu.stopEventHandler();
+            Thread.Sleep(600);  // a poll that had started runs to its end
             cu.requestDir();
             Assert.False(events.TryTake(out _, 1500));
             cu.startEventHandler();
@@ -77,9 +80,9 @@ namespace Tests
             WaitFor(FtaDevice.FTA_DIR_RECVD);
 
             FtaDevice.CUFileInformation file = Assert.Single(cu.latestCuFiles, f => f.fileName == "list.txt");
-            Assert.Equal(9, file.size);
-            Assert.Equal(0x11E60398, file.crc);
-            Assert.Contains("9|300286872|list.txt:", cu.latestDirList);
+            Assert.Equal(27, file.size);
+            Assert.Equal(unchecked((int)0x969F0AC6), file.crc);
+            Assert.Contains("27|-1767961914|list.txt:", cu.latestDirList);
         }
 
         [Fact]
@@ -92,10 +95,10 @@ namespace Tests
             Assert.Equal(content, cu.latestCuFileItem.data);
 
             Send("short.txt");
-            cu.requestFile(40, "short.txt");  // the 42 bytes of header and data don't fit
+            cu.requestFile(58, "short.txt");  // the 59 bytes of header and data don't fit
             WaitFor(FtaDevice.FTA_FILE_RECVD);
             Assert.Equal("fetch.txt", cu.latestCuFileItem.fileName);
-            cu.requestFile(42, "short.txt");
+            cu.requestFile(59, "short.txt");
             WaitFor(FtaDevice.FTA_FILE_RECVD);
             Assert.Equal("short.txt", cu.latestCuFileItem.fileName);
 
