@@ -179,8 +179,11 @@ int fta_getFile(unsigned char *data_out, int len)
     struct file *f = requested ? *find(requested) : NULL;
     int ok = f && FTA_FILE_BUF_FNAME_POS + (int)strlen(f->name) + 1 + f->len <= len;
     if (ok) {
-        int pos = sprintf((char *)data_out, "%010d|%010u|%s:", f->len, adler32(f), f->name);
+        char *head = malloc(FTA_FILE_BUF_FNAME_POS + strlen(f->name) + 2);
+        int pos = sprintf(head, "%010d|%010u|%s:", f->len, adler32(f), f->name);
+        memcpy(data_out, head, pos);  /* without the NUL, which may not fit */
         memcpy(data_out + pos, f->data, f->len);
+        free(head);
     }
     pthread_mutex_unlock(&lock);
     return ok;
