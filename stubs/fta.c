@@ -144,11 +144,11 @@ int fta_getDir(unsigned char *data_out, int len)
 {
     int pos = 0;
     pthread_mutex_lock(&lock);
-    for (struct file *f = files; f; f = f->next) {
-        int n = snprintf(NULL, 0, "%d|%d|%s:", f->len, (int)adler32(f), f->name);
+    for (struct file *f = files; f && pos < len; f = f->next) {
+        int n = snprintf((char *)data_out + pos, len - pos, "%d|%d|%s:", f->len, (int)adler32(f), f->name);
         if (pos + n + 1 > len)
-            break;
-        pos += sprintf((char *)data_out + pos, "%d|%d|%s:", f->len, (int)adler32(f), f->name);
+            break;  /* the entry was cut short: the NUL below ends the list before it */
+        pos += n;
     }
     if (len > 0)
         data_out[pos] = 0;
@@ -177,13 +177,14 @@ int fta_getFile(unsigned char *data_out, int len)
 {
     pthread_mutex_lock(&lock);
     struct file *f = requested ? *find(requested) : NULL;
-    int ok = f && FTA_FILE_BUF_FNAME_POS + (int)strlen(f->name) + 1 + f->len <= len;
+    int name_len = f ? (int)strlen(f->name) : 0;
+    int ok = f && FTA_FILE_BUF_FNAME_POS + name_len + 1 + f->len <= len;
     if (ok) {
-        char *head = malloc(FTA_FILE_BUF_FNAME_POS + strlen(f->name) + 2);
-        int pos = sprintf(head, "%010d|%010u|%s:", f->len, adler32(f), f->name);
-        memcpy(data_out, head, pos);  /* without the NUL, which may not fit */
-        memcpy(data_out + pos, f->data, f->len);
-        free(head);
+        /* sprintf's NUL lands at the name's position, inside len; the name and bytes go over it */
+        sprintf((char *)data_out, "%010d|%010u|", f->len, adler32(f));
+        memcpy(data_out + FTA_FILE_BUF_FNAME_POS, f->name, name_len);
+        data_out[FTA_FILE_BUF_FNAME_POS + name_len] = ':';
+        memcpy(data_out + FTA_FILE_BUF_FNAME_POS + name_len + 1, f->data, f->len);
     }
     pthread_mutex_unlock(&lock);
     return ok;
