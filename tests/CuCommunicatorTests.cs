@@ -11,7 +11,9 @@ namespace Tests
     public class CuCommunicatorTests
     {
         private static readonly BlockingCollection<(int ev, int arg)> events = new BlockingCollection<(int ev, int arg)>();
-        private static readonly CuCommunicator cu = CuCommunicator.getInstance((ev, arg) => events.Add((ev, arg)));
+        private static readonly CuCommunicator cu = CuCommunicator.getInstance(Receive);
+        private static int slowFor;  // milliseconds the delegate takes with each event, as a slow caller's does
+        private static int handling, mostAtOnce;  // delegate calls under way, and the most that ever were at once
         private static readonly byte[] content = Encoding.ASCII.GetBytes("WikipediaWikipediaWikipedia");  // Adler-32 0x969F0AC6
         private static readonly string local = Path.GetTempFileName();  // the file sent to the CU
 
@@ -22,6 +24,15 @@ namespace Tests
             while (events.TryTake(out _)) { }
             cu.initCuCom("04d8", "000a");
             WaitFor(FtaDevice.FTA_USB_LINKED);
+        }
+
+        private static void Receive(int ev, int arg)
+        {
+            int now = Interlocked.Increment(ref handling);
+            mostAtOnce = System.Math.Max(mostAtOnce, now);
+            Thread.Sleep(slowFor);
+            events.Add((ev, arg));
+            Interlocked.Decrement(ref handling);
         }
 
         // Returns the argument of the next event of this type that the 500 ms poll hands to the delegate.
@@ -53,6 +64,14 @@ namespace Tests
             Assert.False(events.TryTake(out _, 1500));
             cu.startEventHandler();
             WaitFor(FtaDevice.FTA_DIR_RECVD);
+
+            slowFor = 1200;  // longer than two ticks: the next tick must not hand on the second event meanwhile
+            cu.rebootCu();
+            cu.rebootCu();
+            WaitFor(FtaDevice.FTA_REBOOT_CU_SENT);
+            WaitFor(FtaDevice.FTA_REBOOT_CU_SENT);
+            slowFor = 0;
+            Assert.Equal(1, mostAtOnce);
 
             cu.exitCuCom();
             WaitFor(FtaDevice.FTA_USB_UNLINKED);

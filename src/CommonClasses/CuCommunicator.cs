@@ -9,6 +9,7 @@ namespace CommonClasses
     {
         private static CuCommunicator instance = null;  // static refer to same instance across invokations.
         private static readonly object padlock = new object();  // needed to make sure no more than one thread creates an instance at the same time.
+        private readonly object eventLock = new object();  // needed to make sure no more than one tick handles events at the same time.
         private System.Timers.Timer eventTick;  // used to poll event codes for updating stuff.
         private EventRecieveDelegate _evendRecieveDelegate;  
 
@@ -198,54 +199,57 @@ namespace CommonClasses
             int arg = 0;
             int eType;
 
-            while ((eType = FtaDevice.fta_getEvent(out arg)) != 0)
+            lock (eventLock)
             {
-                switch (eType)
+                while ((eType = FtaDevice.fta_getEvent(out arg)) != 0)
                 {
-                    case FtaDevice.FTA_FILE_RECVD:
-                        handleFileRecieve();
-                        break;
-                    case FtaDevice.FTA_DIR_RECVD:
-                        _latestCuFiles = FtaDevice.fta_getDir(ref _latestDirList);
-                        break;
-                    case FtaDevice.FTA_USB_LINKED:
-                        this._usbConnected = true;
-                        break;
-                    case FtaDevice.FTA_USB_UNLINKED:
-                        this._usbConnected = false;
-                        break;
-                    case FtaDevice.FTA_KILL_AND_RESURRECT:
-                        this.exitCuCom();
-                        this.initCuCom(vid, pid);
-                        break;
-                    case FtaDevice.FTA_FILE_SENT:
-                    case FtaDevice.FTA_FILE_DELETED:
-                    case FtaDevice.FTA_REPROGRAM_SENT:
-                    case FtaDevice.FTA_FLASH_PROGRESS:
-                    case FtaDevice.FTA_FILE_SEND_PROGRESS:
-                    case FtaDevice.FTA_PARSE_PROGRESS:
-                    case FtaDevice.FTA_SYSINFO_UPDATED:
-                    case FtaDevice.FTA_REBOOT_CU_SENT:
-                    case FtaDevice.FTA_DIRTY_FLAGS_RECVD:
-                    case FtaDevice.FTA_FILES_DELETED:
-                    case FtaDevice.FTA_ERR_FILE_SEND:
-                    case FtaDevice.FTA_ERR_FILE_RECV:
-                    case FtaDevice.FTA_ERR_DIR_RECV:
-                    case FtaDevice.FTA_ERR_FILE_DELETE:
-                    case FtaDevice.FTA_ERR_FILE_BUF_TOO_SMALL:
-                    case FtaDevice.FTA_ERR_REPROGRAM:
-                    case FtaDevice.FTA_ERR_FLASH_PROGRESS:
-                    case FtaDevice.FTA_ERR_ERROR_LOGGED:
-                    case FtaDevice.FTA_ERR_FILE_CRC:
-                    case FtaDevice.FTA_ERR_FILE_LENGTH:
-                    case FtaDevice.FTA_ERR_NO_SUCH_FILE:
-                    case FtaDevice.FTA_ERR_REBOOT_CU:
-                    case FtaDevice.FTA_ERR_GET_DIRTY_FLAGS:
-                    default:
-                        break;
-                }
+                    switch (eType)
+                    {
+                        case FtaDevice.FTA_FILE_RECVD:
+                            handleFileRecieve();
+                            break;
+                        case FtaDevice.FTA_DIR_RECVD:
+                            _latestCuFiles = FtaDevice.fta_getDir(ref _latestDirList);
+                            break;
+                        case FtaDevice.FTA_USB_LINKED:
+                            this._usbConnected = true;
+                            break;
+                        case FtaDevice.FTA_USB_UNLINKED:
+                            this._usbConnected = false;
+                            break;
+                        case FtaDevice.FTA_KILL_AND_RESURRECT:
+                            this.exitCuCom();
+                            this.initCuCom(vid, pid);
+                            break;
+                        case FtaDevice.FTA_FILE_SENT:
+                        case FtaDevice.FTA_FILE_DELETED:
+                        case FtaDevice.FTA_REPROGRAM_SENT:
+                        case FtaDevice.FTA_FLASH_PROGRESS:
+                        case FtaDevice.FTA_FILE_SEND_PROGRESS:
+                        case FtaDevice.FTA_PARSE_PROGRESS:
+                        case FtaDevice.FTA_SYSINFO_UPDATED:
+                        case FtaDevice.FTA_REBOOT_CU_SENT:
+                        case FtaDevice.FTA_DIRTY_FLAGS_RECVD:
+                        case FtaDevice.FTA_FILES_DELETED:
+                        case FtaDevice.FTA_ERR_FILE_SEND:
+                        case FtaDevice.FTA_ERR_FILE_RECV:
+                        case FtaDevice.FTA_ERR_DIR_RECV:
+                        case FtaDevice.FTA_ERR_FILE_DELETE:
+                        case FtaDevice.FTA_ERR_FILE_BUF_TOO_SMALL:
+                        case FtaDevice.FTA_ERR_REPROGRAM:
+                        case FtaDevice.FTA_ERR_FLASH_PROGRESS:
+                        case FtaDevice.FTA_ERR_ERROR_LOGGED:
+                        case FtaDevice.FTA_ERR_FILE_CRC:
+                        case FtaDevice.FTA_ERR_FILE_LENGTH:
+                        case FtaDevice.FTA_ERR_NO_SUCH_FILE:
+                        case FtaDevice.FTA_ERR_REBOOT_CU:
+                        case FtaDevice.FTA_ERR_GET_DIRTY_FLAGS:
+                        default:
+                            break;
+                    }
 
-                _evendRecieveDelegate(eType, arg);
+                    _evendRecieveDelegate(eType, arg);
+                }
             }
         }
     }

@@ -252,7 +252,7 @@ namespace CommonClasses
                 return false;
             }
 
-            if (bufferLen > buffer.Length)
+            if (fname_pos + bufferLen > buffer.Length)
             {
                 data_out = new byte[0];
 
