@@ -197,9 +197,9 @@ namespace CommonClasses
         {
             int fname_pos = 0;
             byte[] buffer = new byte[len];
-            char[] buffer14 = new char[10];
-            char[] buffer10 = new char[10];
-            char[] buffer45 = new char[48];
+            char[] crcBuffer = new char[10];
+            char[] flenBuffer = new char[10];
+            char[] fnameBuffer = new char[48];
             bool ret = _fta_getFile(ref buffer[0], len);
 
             if (!ret)
@@ -213,37 +213,37 @@ namespace CommonClasses
 
             for (i = 0; i < 10; i++)
             {
-                buffer10[i] = (char)buffer[FTA_FILE_BUF_FLEN_POS + i];
+                flenBuffer[i] = (char)buffer[FTA_FILE_BUF_FLEN_POS + i];
             }
 
             for (i = 0; i < 10; i++)
             {
-                buffer14[i] = (char)buffer[FTA_FILE_BUF_CRC_POS + i];
+                crcBuffer[i] = (char)buffer[FTA_FILE_BUF_CRC_POS + i];
             }
 
             fname_pos = FTA_FILE_BUF_FNAME_POS;
 
             for (i = 0; i < 48; i++)
             {
-                if (buffer[fname_pos] == FTA_FILE_CHUNK_SIZE)
+                if (buffer[fname_pos] == FTA_FILE_ENTRY_DELIM)
                 {
                     break;
                 }
 
-                buffer45[i] = (char)buffer[fname_pos];
+                fnameBuffer[i] = (char)buffer[fname_pos];
                 fname_pos++;
             }
 
             fname_pos++;
 
-            fName = new string(buffer45);
+            fName = new string(fnameBuffer);
             fName = fName.Trim(new char[1] { (char)0 });
 
             int bufferLen = 0;
 
             try
             {
-                bufferLen = int.Parse(new string(buffer10));
+                bufferLen = int.Parse(new string(flenBuffer));
             }
             catch (Exception)
             {
