@@ -114,9 +114,9 @@ namespace CommonClasses
         //Set desired file and default number of bytes to be requested. Should match shadow file length.
         public void requestFile(string fName)
         {
-            if (FtaDevice.fta_requestFile(1000000, fName))
+            if (FtaDevice.fta_requestFile(FtaDevice.FILE_SIZE, fName))
             {
-                requestedLength = 1000000;
+                requestedLength = FtaDevice.FILE_SIZE;
             }
         }
 

@@ -287,9 +287,7 @@ namespace CommonClasses
         /// <returns></returns>
         public static bool fta_requestFile(string fName)
         {
-            int file_len = FILE_SIZE; //1M
-            bool ret = fta_requestFile(file_len, fName);
-            return ret;
+            return fta_requestFile(FILE_SIZE, fName); //1M
         }
 
 		/// <summary>
