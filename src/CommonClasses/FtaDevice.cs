@@ -316,12 +316,12 @@ namespace CommonClasses
 
                 dirListValid = true;
 
-            	string[] files = outString.Split(new char[1] { ':' });
+            	string[] files = outString.Split(new char[1] { FTA_DIR_ENTRY_DELIM });
                 CUFileInformation[] fileArray;
                 fileArray = new CUFileInformation[files.Length - 1];
                 
 				for(int i = 0; i < files.Length - 1; i++){
-                    string[] fileData = files[i].Split(new char[1] { '|' });
+                    string[] fileData = files[i].Split(new char[1] { FTA_DIR_SEGMENT_DELIM });
                     fileArray[i].fileName = fileData[2];
                     
 					if (!int.TryParse(fileData[0], out fileArray[i].size)) { // Returns whether string was parsed.
