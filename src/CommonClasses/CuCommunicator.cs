@@ -11,7 +11,7 @@ namespace CommonClasses
         private static readonly object padlock = new object();  // needed to make sure no more than one thread creates an instance at the same time.
         private readonly object eventLock = new object();  // needed to make sure no more than one tick handles events at the same time.
         private System.Timers.Timer eventTick;  // used to poll event codes for updating stuff.
-        private EventRecieveDelegate _evendRecieveDelegate;  
+        private EventRecieveDelegate _eventRecieveDelegate;  
 
         private int requestedLength;  // number of expected bytes when getting file.
         private bool _usbConnected;  // true if connected.
@@ -42,7 +42,7 @@ namespace CommonClasses
 
         private CuCommunicator(EventRecieveDelegate eventRecieveDelegate)
         {
-            _evendRecieveDelegate = eventRecieveDelegate;
+            _eventRecieveDelegate = eventRecieveDelegate;
 
             //Instansiate event tick and start it.
             eventTick = new System.Timers.Timer();
@@ -248,7 +248,7 @@ namespace CommonClasses
                             break;
                     }
 
-                    _evendRecieveDelegate(eType, arg);
+                    _eventRecieveDelegate(eType, arg);
                 }
             }
         }
